@@ -21,6 +21,8 @@ namespace TimingClicker {
         [StructLayout(LayoutKind.Sequential)]
         public struct BitmapInfo { public int size, width, height; public short planes, bits; public int compression, image, xppm, yppm, used, important, color; }
         public struct Point { public int x, y; } public struct Rect { public int left, top, right, bottom; }
+        public const uint GA_ROOT = 2, INPUT_MOUSE = 0, INPUT_KEYBOARD = 1, KEYEVENTF_KEYUP = 2, KEYEVENTF_SCANCODE = 8;
+        public const uint MOUSEEVENTF_MOVE = 1, MOUSEEVENTF_LEFTDOWN = 2, MOUSEEVENTF_LEFTUP = 4;
         [DllImport("user32.dll", SetLastError=true)]
         public static extern uint SendInput(uint count, Input[] inputs, int size);
         [DllImport("user32.dll")] public static extern IntPtr GetForegroundWindow();
