@@ -4,11 +4,10 @@
    calls is here.
 
    A window's handle is what Control.Handle gives for a Mono form: the only child of the top-level
-   X window that Mono makes. Hotkeys go over a connection of their own through XCB, so that a grab
-   another client holds comes back as an answer and not through Xlib's error handler, which is the
-   process's own and shared with Mono. */
+   X window that Mono makes. Windows and hotkeys go over an XCB connection of their own, so that a
+   window that has gone or a grab that another client holds comes back as an answer, and not through
+   Xlib's error handler, which is the process's own and shared with Mono. */
 #include <X11/Xlib.h>
-#include <X11/Xatom.h>
 #include <X11/Xutil.h>
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/XRes.h>
@@ -68,92 +67,111 @@ static KeyCode keycode_of(unsigned vk) {
 
 /* ---- Windows ---- */
 
-static Window parent_of(Window w, unsigned *children) {
-    Window root, parent, *list = NULL;
-    if (!XQueryTree(display, w, &root, &parent, &list, children)) return None;
-    if (list) XFree(list);
-    return parent;
+/* A window that goes away meanwhile gives an empty answer here; its error is dropped by the thread
+   that reads this connection's events. */
+static xcb_connection_t *conn;
+static xcb_window_t root;
+static xcb_atom_t wmState, activeAtom, postAtom;
+
+static xcb_atom_t atom(const char *name) {
+    xcb_intern_atom_reply_t *r = xcb_intern_atom_reply(conn, xcb_intern_atom(conn, 0, strlen(name), name), NULL);
+    xcb_atom_t a = r ? r->atom : XCB_ATOM_NONE;
+    free(r);
+    return a;
 }
 
-static int has_wm_state(Window w) {
-    Atom type; int format; unsigned long count, after; unsigned char *data = NULL;
-    Atom state = XInternAtom(display, "WM_STATE", False);
-    int found = XGetWindowProperty(display, w, state, 0, 2, False, state, &type, &format, &count, &after, &data) == Success
-                && type == state;
-    if (data) XFree(data);
-    return found;
+static void *listen_for_keys(void *unused);
+
+static int open_conn(void) {
+    static pthread_mutex_t opening = PTHREAD_MUTEX_INITIALIZER;
+    pthread_t thread;
+    pthread_mutex_lock(&opening);
+    if (!conn) {
+        xcb_connection_t *c = xcb_connect(NULL, NULL);
+        if (xcb_connection_has_error(c)) xcb_disconnect(c);
+        else {
+            conn = c;
+            root = xcb_setup_roots_iterator(xcb_get_setup(conn)).data->root;
+            wmState = atom("WM_STATE");
+            activeAtom = atom("_NET_ACTIVE_WINDOW");
+            postAtom = atom("_SWF_PostMessageAtom");
+            pthread_create(&thread, NULL, listen_for_keys, NULL);
+            pthread_detach(thread);
+        }
+    }
+    pthread_mutex_unlock(&opening);
+    return conn != NULL;
 }
+
+/* The first value of a 32-bit property, or -1 when the window or the property is not there. */
+static long property(xcb_window_t w, xcb_atom_t name, xcb_atom_t type) {
+    xcb_get_property_reply_t *r = xcb_get_property_reply(conn, xcb_get_property(conn, 0, w, name, type, 0, 1), NULL);
+    long value = r && r->type == type && xcb_get_property_value_length(r) >= 4 ? *(uint32_t *)xcb_get_property_value(r) : -1;
+    free(r);
+    return value;
+}
+
+/* A window's parent and children; the caller frees the answer. */
+static xcb_query_tree_reply_t *tree(xcb_window_t w) { return xcb_query_tree_reply(conn, xcb_query_tree(conn, w), NULL); }
 
 /* The first window at or below w that the window manager manages. */
-static Window managed_below(Window w) {
-    Window root, parent, *list = NULL, found = None;
-    unsigned count;
-    if (has_wm_state(w)) return w;
-    if (!XQueryTree(display, w, &root, &parent, &list, &count)) return None;
-    for (unsigned i = 0; i < count && !found; i++) found = managed_below(list[i]);
-    if (list) XFree(list);
+static xcb_window_t managed_below(xcb_window_t w) {
+    xcb_window_t found = XCB_NONE;
+    if (property(w, wmState, wmState) >= 0) return w;
+    xcb_query_tree_reply_t *t = tree(w);
+    for (int i = 0; t && i < xcb_query_tree_children_length(t) && !found; i++) found = managed_below(xcb_query_tree_children(t)[i]);
+    free(t);
     return found;
 }
 
 /* The top-level window that holds w: the managed one above it, else the one just below the root. */
-static Window top_level(Window w) {
-    Window root = DefaultRootWindow(display), up;
-    unsigned children;
-    if (w == None || w == root) return None;
-    for (Window at = w; at != None && at != root; at = up) {
-        if (has_wm_state(at)) return at;
-        up = parent_of(at, &children);
-        if (up == root) { Window managed = managed_below(at); return managed ? managed : at; }
+static xcb_window_t top_level(xcb_window_t w) {
+    for (xcb_window_t at = w; at != XCB_NONE && at != root; ) {
+        if (property(at, wmState, wmState) >= 0) return at;
+        xcb_query_tree_reply_t *t = tree(at);
+        xcb_window_t up = t ? t->parent : XCB_NONE;
+        free(t);
+        if (up == root) { xcb_window_t managed = managed_below(at); return managed ? managed : at; }
+        at = up;
     }
-    return None;
+    return XCB_NONE;
 }
 
 /* A top-level window's handle: a Mono form's only child, or the window itself. */
-static Window handle_of(Window top) {
-    Window root, parent, *list = NULL, only = top;
-    unsigned count;
-    if (top != None && XQueryTree(display, top, &root, &parent, &list, &count) && count == 1) only = list[0];
-    if (list) XFree(list);
+static xcb_window_t handle_of(xcb_window_t top) {
+    xcb_query_tree_reply_t *t = top ? tree(top) : NULL;
+    xcb_window_t only = t && xcb_query_tree_children_length(t) == 1 ? xcb_query_tree_children(t)[0] : top;
+    free(t);
     return only;
 }
 
 void *GetForegroundWindow(void) {
-    Window active = None, focus;
-    Atom type; int format, revert; unsigned long count, after; unsigned char *data = NULL;
-    pthread_mutex_lock(&lock);
-    if (open_display()) {
-        Atom name = XInternAtom(display, "_NET_ACTIVE_WINDOW", False);
-        if (XGetWindowProperty(display, DefaultRootWindow(display), name, 0, 1, False, XA_WINDOW, &type, &format,
-                               &count, &after, &data) == Success && count == 1)
-            active = *(Window *)data;
-        if (data) XFree(data);
-        if (active == None) { XGetInputFocus(display, &focus, &revert); if (focus != PointerRoot) active = focus; }
-        active = handle_of(top_level(active));
+    if (!open_conn()) return NULL;
+    long active = property(root, activeAtom, XCB_ATOM_WINDOW);
+    if (active <= 0) {
+        xcb_get_input_focus_reply_t *f = xcb_get_input_focus_reply(conn, xcb_get_input_focus(conn), NULL);
+        active = f && f->focus > XCB_INPUT_FOCUS_POINTER_ROOT ? f->focus : 0;
+        free(f);
     }
-    pthread_mutex_unlock(&lock);
-    return (void *)active;
+    return (void *)(uintptr_t)handle_of(top_level(active));
 }
 
 void *WindowFromPoint(POINT point) {
-    Window at = None, child;
-    int x, y;
-    pthread_mutex_lock(&lock);
-    if (open_display()) {
-        Window root = DefaultRootWindow(display);
-        for (at = root; XTranslateCoordinates(display, root, at, point.x, point.y, &x, &y, &child) && child != None; )
-            at = child;
+    xcb_window_t at = XCB_NONE, child;
+    if (!open_conn()) return NULL;
+    for (child = root; child != XCB_NONE; ) {
+        at = child;
+        xcb_translate_coordinates_reply_t *r = xcb_translate_coordinates_reply(conn,
+            xcb_translate_coordinates(conn, root, at, point.x, point.y), NULL);
+        child = r ? r->child : XCB_NONE;
+        free(r);
     }
-    pthread_mutex_unlock(&lock);
-    return (void *)at;
+    return (void *)(uintptr_t)at;
 }
 
 void *GetAncestor(void *window, uint32_t flags) {
-    Window top = None;
     (void)flags; /* GA_ROOT, the only one asked for */
-    pthread_mutex_lock(&lock);
-    if (open_display()) top = handle_of(top_level((Window)window));
-    pthread_mutex_unlock(&lock);
-    return (void *)top;
+    return open_conn() ? (void *)(uintptr_t)handle_of(top_level((xcb_window_t)(uintptr_t)window)) : NULL;
 }
 
 uint32_t GetWindowThreadProcessId(void *window, uint32_t *process) {
@@ -172,55 +190,35 @@ uint32_t GetWindowThreadProcessId(void *window, uint32_t *process) {
 }
 
 int GetClientRect(void *window, RECT *rect) {
-    XWindowAttributes a;
-    int ok;
-    pthread_mutex_lock(&lock);
-    ok = open_display() && window && XGetWindowAttributes(display, (Window)window, &a);
-    pthread_mutex_unlock(&lock);
-    if (ok) { rect->left = rect->top = 0; rect->right = a.width; rect->bottom = a.height; }
+    xcb_get_geometry_reply_t *g = open_conn() ? xcb_get_geometry_reply(conn, xcb_get_geometry(conn, (xcb_window_t)(uintptr_t)window), NULL) : NULL;
+    int ok = g != NULL;
+    if (g) { rect->left = rect->top = 0; rect->right = g->width; rect->bottom = g->height; }
+    free(g);
     return ok;
 }
 
 int ClientToScreen(void *window, POINT *point) {
-    Window child;
-    int ok;
-    pthread_mutex_lock(&lock);
-    ok = open_display() && window && XTranslateCoordinates(display, (Window)window, DefaultRootWindow(display),
-                                                           point->x, point->y, &point->x, &point->y, &child);
-    pthread_mutex_unlock(&lock);
+    xcb_translate_coordinates_reply_t *r = open_conn() ? xcb_translate_coordinates_reply(conn,
+        xcb_translate_coordinates(conn, (xcb_window_t)(uintptr_t)window, root, point->x, point->y), NULL) : NULL;
+    int ok = r != NULL;
+    if (r) { point->x = r->dst_x; point->y = r->dst_y; }
+    free(r);
     return ok;
 }
 
 int IsIconic(void *window) {
-    Atom type; int format, iconic = 0; unsigned long count, after; unsigned char *data = NULL;
-    pthread_mutex_lock(&lock);
-    if (open_display() && window) {
-        Atom state = XInternAtom(display, "WM_STATE", False);
-        Window top = top_level((Window)window);
-        if (top && XGetWindowProperty(display, top, state, 0, 2, False, state, &type, &format, &count, &after, &data) == Success
-            && count > 0)
-            iconic = *(long *)data == IconicState;
-        if (data) XFree(data);
-    }
-    pthread_mutex_unlock(&lock);
-    return iconic;
+    return open_conn() && property(top_level((xcb_window_t)(uintptr_t)window), wmState, wmState) == 3; /* IconicState */
 }
 
 /* Moves (unless SWP_NOMOVE) and sizes (unless SWP_NOSIZE) the top-level window. */
 int SetWindowPos(void *window, void *after, int x, int y, int width, int height, uint32_t flags) {
-    int ok = 0;
+    xcb_window_t top = open_conn() ? top_level((xcb_window_t)(uintptr_t)window) : XCB_NONE;
     (void)after; /* only called with SWP_NOZORDER */
-    pthread_mutex_lock(&lock);
-    if (open_display() && window) {
-        Window top = top_level((Window)window);
-        if ((ok = top != None)) {
-            if (!(flags & 2)) XMoveWindow(display, top, x, y);
-            if (!(flags & 1)) XResizeWindow(display, top, width, height);
-            XFlush(display);
-        }
-    }
-    pthread_mutex_unlock(&lock);
-    return ok;
+    if (top == XCB_NONE) return 0;
+    if (!(flags & 2)) xcb_configure_window(conn, top, XCB_CONFIG_WINDOW_X | XCB_CONFIG_WINDOW_Y, (uint32_t[]){ x, y });
+    if (!(flags & 1)) xcb_configure_window(conn, top, XCB_CONFIG_WINDOW_WIDTH | XCB_CONFIG_WINDOW_HEIGHT, (uint32_t[]){ width, height });
+    xcb_flush(conn);
+    return 1;
 }
 
 int SetProcessDPIAware(void) { return 1; }
@@ -343,19 +341,17 @@ int SetCursorPos(int x, int y) {
 typedef struct { Window window; int id; xcb_keycode_t key; uint16_t modifiers; } Hotkey;
 static Hotkey hotkeys[16];
 static int hotkeyCount;
-static xcb_connection_t *keys;
-static xcb_window_t keysRoot;
-static xcb_atom_t postAtom;
 /* The grab is made again with Caps Lock and Num Lock, so either being on does not hide the key. */
 static const uint16_t locks[] = { 0, XCB_MOD_MASK_LOCK, XCB_MOD_MASK_2, XCB_MOD_MASK_LOCK | XCB_MOD_MASK_2 };
 
 static void *listen_for_keys(void *unused) {
     xcb_generic_event_t *event;
     (void)unused;
-    while ((event = xcb_wait_for_event(keys))) {
+    while ((event = xcb_wait_for_event(conn))) {
         if ((event->response_type & 0x7F) == XCB_KEY_PRESS) {
             xcb_key_press_event_t *press = (xcb_key_press_event_t *)event;
-            uint16_t state = press->state & ~(XCB_MOD_MASK_LOCK | XCB_MOD_MASK_2);
+            /* Only the modifier keys count, not the mouse buttons held meanwhile. */
+            uint16_t state = press->state & 0xFF & ~(XCB_MOD_MASK_LOCK | XCB_MOD_MASK_2);
             pthread_mutex_lock(&lock);
             for (int i = 0; i < hotkeyCount; i++)
                 if (hotkeys[i].key == press->detail && hotkeys[i].modifiers == state) {
@@ -363,8 +359,8 @@ static void *listen_for_keys(void *unused) {
                     message.data.data32[0] = (uint32_t)hotkeys[i].window;
                     message.data.data32[1] = 0x0312; /* WM_HOTKEY */
                     message.data.data32[2] = (uint32_t)hotkeys[i].id;
-                    xcb_send_event(keys, 0, (xcb_window_t)hotkeys[i].window, 0, (const char *)&message);
-                    xcb_flush(keys);
+                    xcb_send_event(conn, 0, (xcb_window_t)hotkeys[i].window, 0, (const char *)&message);
+                    xcb_flush(conn);
                 }
             pthread_mutex_unlock(&lock);
         }
@@ -373,18 +369,11 @@ static void *listen_for_keys(void *unused) {
     return NULL;
 }
 
-static int open_keys(void) {
-    pthread_t thread;
-    if (keys) return 1;
-    keys = xcb_connect(NULL, NULL);
-    if (xcb_connection_has_error(keys)) { xcb_disconnect(keys); keys = NULL; return 0; }
-    keysRoot = xcb_setup_roots_iterator(xcb_get_setup(keys)).data->root;
-    xcb_intern_atom_reply_t *atom = xcb_intern_atom_reply(keys, xcb_intern_atom(keys, 0, 20, "_SWF_PostMessageAtom"), NULL);
-    postAtom = atom ? atom->atom : XCB_ATOM_NONE;
-    free(atom);
-    pthread_create(&thread, NULL, listen_for_keys, NULL);
-    pthread_detach(thread);
-    return 1;
+/* As on Windows, a key that this process has registered already is refused. */
+static int registered(xcb_keycode_t key, uint16_t modifiers) {
+    for (int i = 0; i < hotkeyCount; i++)
+        if (hotkeys[i].key == key && hotkeys[i].modifiers == modifiers) return 1;
+    return 0;
 }
 
 int RegisterHotKey(void *window, int id, uint32_t modifiers, uint32_t vk) {
@@ -394,13 +383,13 @@ int RegisterHotKey(void *window, int id, uint32_t modifiers, uint32_t vk) {
     h.modifiers = (modifiers & 1 ? XCB_MOD_MASK_1 : 0) | (modifiers & 2 ? XCB_MOD_MASK_CONTROL : 0)
                 | (modifiers & 4 ? XCB_MOD_MASK_SHIFT : 0) | (modifiers & 8 ? XCB_MOD_MASK_4 : 0);
     pthread_mutex_lock(&lock);
-    if (open_display() && open_keys() && hotkeyCount < 16 && (h.key = keycode_of(vk))) {
-        xcb_generic_error_t *error = xcb_request_check(keys, xcb_grab_key_checked(keys, 1, keysRoot, h.modifiers, h.key,
+    if (open_display() && open_conn() && hotkeyCount < 16 && (h.key = keycode_of(vk)) && !registered(h.key, h.modifiers)) {
+        xcb_generic_error_t *error = xcb_request_check(conn, xcb_grab_key_checked(conn, 1, root, h.modifiers, h.key,
                                                                                   XCB_GRAB_MODE_ASYNC, XCB_GRAB_MODE_ASYNC));
         if ((ok = error == NULL)) {
             for (int i = 1; i < 4; i++)
-                xcb_grab_key(keys, 1, keysRoot, h.modifiers | locks[i], h.key, XCB_GRAB_MODE_ASYNC, XCB_GRAB_MODE_ASYNC);
-            xcb_flush(keys);
+                xcb_grab_key(conn, 1, root, h.modifiers | locks[i], h.key, XCB_GRAB_MODE_ASYNC, XCB_GRAB_MODE_ASYNC);
+            xcb_flush(conn);
             hotkeys[hotkeyCount++] = h;
         }
         free(error);
@@ -414,8 +403,8 @@ int UnregisterHotKey(void *window, int id) {
     pthread_mutex_lock(&lock);
     for (int i = 0; i < hotkeyCount; i++)
         if (hotkeys[i].window == (Window)window && hotkeys[i].id == id) {
-            for (int j = 0; j < 4; j++) xcb_ungrab_key(keys, hotkeys[i].key, keysRoot, hotkeys[i].modifiers | locks[j]);
-            xcb_flush(keys);
+            for (int j = 0; j < 4; j++) xcb_ungrab_key(conn, hotkeys[i].key, root, hotkeys[i].modifiers | locks[j]);
+            xcb_flush(conn);
             hotkeys[i] = hotkeys[--hotkeyCount];
             ok = 1;
             break;
