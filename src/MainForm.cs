@@ -136,6 +136,7 @@ namespace TimingClicker {
                     IntPtr window = GameWindow.Under(new Point(picked[0].X + picked[0].Width / 2, picked[0].Y + picked[0].Height / 2));
                     settings.Game = GameWindow.ProcessName(window);
                     settings.Client = GameWindow.Client(window);
+                    status.Text = "";
                     Save();
                     ShowPicked(shot, desk);
                 }

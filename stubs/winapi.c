@@ -314,11 +314,11 @@ uint32_t SendInput(uint32_t count, INPUT *inputs, int size) {
 }
 
 int GetCursorPos(POINT *point) {
-    Window root, child;
+    Window over, child;
     int wx, wy, ok;
     unsigned mask;
     pthread_mutex_lock(&lock);
-    ok = open_display() && XQueryPointer(display, DefaultRootWindow(display), &root, &child, &point->x, &point->y, &wx, &wy, &mask);
+    ok = open_display() && XQueryPointer(display, DefaultRootWindow(display), &over, &child, &point->x, &point->y, &wx, &wy, &mask);
     pthread_mutex_unlock(&lock);
     return ok;
 }
