@@ -32,7 +32,7 @@ namespace TimingClicker.Tests {
 
         public T On<T>(Func<T> work) { return (T)Main.Invoke(work); }
         public void On(Action work) { Main.Invoke(work); }
-        internal T Find<T>(Func<T, bool> which) where T : Form { return On(() => Application.OpenForms.OfType<T>().FirstOrDefault(which)); }
+        internal T Find<T>() where T : Form { return On(() => Application.OpenForms.OfType<T>().FirstOrDefault()); }
         internal static TControl Control<TControl>(Control parent, string text) where TControl : Control {
             return parent.Controls.OfType<TControl>().First(c => c.Text.StartsWith(text) || (c as ComboBox)?.Items.Contains(text) == true);
         }

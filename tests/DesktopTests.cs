@@ -17,17 +17,16 @@ namespace TimingClicker.Tests {
         public DesktopTests(Desktop desk) { this.desk = desk; }
 
         Rectangle OnScreen(Control control, Rectangle area) { return desk.On(() => control.RectangleToScreen(area)); }
-        Point Centre(Rectangle area) { return new Point(area.X + area.Width / 2, area.Y + area.Height / 2); }
         void Choose(string item) { desk.On(() => Desktop.Control<ComboBox>(desk.Main, item).SelectedItem = item); }
         void Press(Form form, string button) { desk.Main.BeginInvoke((Action)(() => Desktop.Control<Button>(form, button).PerformClick())); }
 
         PracticeForm Practice() {
-            if (desk.Find<PracticeForm>(f => true) == null) {
+            if (desk.Find<PracticeForm>() == null) {
                 Press(desk.Main, "Practice");
                 Assert.True(desk.Until(() => Application.OpenForms.OfType<PracticeForm>().Any(f => f.Visible)), "practice opens");
                 Thread.Sleep(500);
             }
-            return desk.Find<PracticeForm>(f => true);
+            return desk.Find<PracticeForm>();
         }
 
         void Pick(PracticeForm practice) {
@@ -45,7 +44,8 @@ namespace TimingClicker.Tests {
             Choose("Timing bar");
             if (Settings.Load().Bar != OnScreen(practice, PracticeBar)) Pick(practice);
             Desktop.Click(OnScreen(practice, new Rectangle(40, 20, 10, 10)).Location);
-            Native.SetCursorPos(Centre(OnScreen(practice, PracticeButton)).X, Centre(OnScreen(practice, PracticeButton)).Y);
+            Rectangle button = OnScreen(practice, PracticeButton);
+            Native.SetCursorPos(button.X + button.Width / 2, button.Y + button.Height / 2);
             return practice;
         }
 
@@ -128,7 +128,7 @@ namespace TimingClicker.Tests {
             Press(desk.Main, "Stop");
             Press(desk.Main, "Diagnostics");
             Assert.True(desk.Until(() => Application.OpenForms.OfType<DiagnosticsForm>().Any(f => f.Visible)), "diagnostics open");
-            DiagnosticsForm diagnostics = desk.Find<DiagnosticsForm>(f => true);
+            DiagnosticsForm diagnostics = desk.Find<DiagnosticsForm>();
             string text = desk.On(() => diagnostics.Controls.OfType<TextBox>().First().Text);
             Assert.Matches(@"Engine: .*; [1-9]\d* frames, ", text);
             Assert.Contains("Settings: bar {X=", text);
