@@ -39,6 +39,7 @@ namespace TimingClicker
         Thread worker;
         Settings s;
         IntPtr own, locked;
+        string stopped = "Off";
 
         public void Start(Settings settings, IntPtr ownWindow, IntPtr gameWindow)
         {
@@ -59,7 +60,7 @@ namespace TimingClicker
             worker.Start();
         }
 
-        public void Stop(string why) { Running = false; Status = why; }
+        public void Stop(string why) { stopped = why; Running = false; Status = why; }
 
         static void Copy(int[] source, Rectangle from, Rectangle part, int[] target)
         {
@@ -179,6 +180,8 @@ namespace TimingClicker
                     LastPress = brain.Why == "BID lit" ? string.Format(CultureInfo.InvariantCulture, "Last press {0:0} ms after the BID light was seen", firedAt - at)
                                                        : string.Format(CultureInfo.InvariantCulture, "Last press aimed {0} ms ahead of the marker", s.LeadMs);
                 }
+                // A look part-way through when Stop came may have written its Armed line after the reason.
+                Status = stopped;
             }
             catch (Exception e) { LastError = e.Message; Status = "Stopped: " + e.Message; }
             finally

@@ -118,6 +118,8 @@ namespace TimingClicker.Tests {
             Assert.True(desk.Until(() => InPreview(Priralor.Brand.Pink.ToArgb() & 0xFFFFFF, 540) > 1000), "the preview shows the BID light lit");
             Desktop.Key(Keys.F8);
             Assert.True(desk.Until(() => desk.Main.Controls.OfType<Button>().Any(b => b.Text == "Start (F8)")), "the engine stops");
+            Thread.Sleep(500);
+            Assert.StartsWith("Off\r\n", desk.On(() => desk.Main.Controls.OfType<Label>().First(l => l.Text.Contains("Presses")).Text));
         }
 
         [Fact]
