@@ -394,9 +394,10 @@ namespace TimingClicker {
                             chosenKey = key;
                             Top = top;
                             Rows = rows;
-                            // A new band starts its height from scratch rather than carrying the
-                            // old band's height.
+                            // A new band starts its height and frame colour from scratch rather
+                            // than carrying the old band's.
                             knownHeight = 0;
+                            frameColor = -1;
                         }
                     }
                     lastKey = key;

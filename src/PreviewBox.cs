@@ -109,5 +109,10 @@ namespace TimingClicker
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && image != null) { image.Dispose(); image = null; }
+            base.Dispose(disposing);
+        }
     }
 }

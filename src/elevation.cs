@@ -22,13 +22,12 @@ namespace TimingClicker
         public static bool IsElevated()
         {
             IntPtr token;
-            // TOKEN_QUERY is 0x8 and TokenElevationType is class 18; type 2 means a fully elevated token.
+            // TOKEN_QUERY is 0x8 and TokenElevation is class 20; a non-zero value means an elevated token.
             if (!OpenProcessToken(Process.GetCurrentProcess().Handle, 0x0008, out token)) return false;
             try
             {
                 int elevated, returned;
-                // Only type 2 counts, so default and limited tokens return false.
-                return GetTokenInformation(token, 18, out elevated, 4, out returned) && elevated == 2;
+                return GetTokenInformation(token, 20, out elevated, 4, out returned) && elevated != 0;
             }
             finally { CloseHandle(token); }
         }

@@ -424,11 +424,11 @@ int OpenProcessToken(void *process, uint32_t access, void **token) {
     return 1;
 }
 
-/* TokenElevationType: full (2) for root, limited (3) for everyone else. */
+/* TokenElevation: elevated (1) for root, not (0) for everyone else. */
 int GetTokenInformation(void *token, int infoClass, int *value, int length, int *returned) {
     (void)token;
-    if (infoClass != 18 || length < 4) return 0;
-    *value = geteuid() == 0 ? 2 : 3;
+    if (infoClass != 20 || length < 4) return 0;
+    *value = geteuid() == 0;
     *returned = 4;
     return 1;
 }

@@ -26,6 +26,15 @@ namespace TimingClicker.Tests {
             VisionTests.Fill(covered, 200, 0, 72, 199, 99, 0xC0C0C0);
             Assert.Equal(BarInfo.OffScreen, Read(reader, covered, 20).State);
             Assert.Equal(BarInfo.Ready, Read(reader, VisionTests.Band(200, 100), 40).State);
+
+            // The bar moves 20 rows down onto another background; once the lock follows, it reads again.
+            var moved = new int[200 * 100];
+            VisionTests.Fill(moved, 200, 0, 0, 199, 99, 0x505058);
+            System.Array.Copy(VisionTests.Band(200, 100), 30 * 200, moved, 50 * 200, 40 * 200);
+            BarInfo info = null;
+            for (int i = 0; i < 20; i++) info = Read(reader, moved, 60 + i * 20);
+            Assert.Equal(49, reader.Top);
+            Assert.Equal(BarInfo.Ready, info.State);
         }
 
         [Fact]
