@@ -48,8 +48,8 @@ namespace TimingClicker
             }
 
             if (bar == null) { Why = "No bar picked"; return -1; }
-            if (bar.State == 1) { Why = "Finding the bar rows"; return -1; }
-            if (bar.State == 2) { Why = "Bar not on screen"; return -1; }
+            if (bar.State == BarInfo.FindingRows) { Why = "Finding the bar rows"; return -1; }
+            if (bar.State == BarInfo.OffScreen) { Why = "Bar not on screen"; return -1; }
             if (bar.CursorX < 0) { Why = "Looking for the marker"; return -1; }
 
             // The latch lets go once the marker is more than 2 px outside the pressed block.

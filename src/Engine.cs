@@ -131,7 +131,7 @@ namespace TimingClicker
                             if (wholly)
                             {
                                 Compared++;
-                                if ((inside >= 0) == (buttonScore >= 0.6)) { Agreed++; }
+                                if ((inside >= 0) == (buttonScore >= Vision.LitScore)) { Agreed++; }
                             }
                         }
                     }
@@ -143,7 +143,7 @@ namespace TimingClicker
                     if (at - rateFrom >= 1000) { LookRate = inWindow * 1000.0 / (at - rateFrom); inWindow = 0; rateFrom = at; }
 
                     // The bar is judged at the time it was read, not after the work on it.
-                    double target = brain.Decide(info != null ? now : at, info, got && button, buttonScore >= 0.6);
+                    double target = brain.Decide(info != null ? now : at, info, got && button, buttonScore >= Vision.LitScore);
                     Status = "Armed - " + brain.Why.ToLowerInvariant();
                     // A snapshot is published at most every 50 ms, and only when something was
                     // read.

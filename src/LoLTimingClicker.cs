@@ -307,10 +307,10 @@ namespace TimingClicker {
                 for (int x = l; x <= r; x++) used[x] = true;
 
                 int span = r - l + 1;
-                // The group must be narrow like the marker, at most LitScore times its height. It
+                // The group must be narrow like the marker, at most 0.6 times its height. It
                 // must not start at row 0 or reach the bottom, where the real height can't be
                 // known.
-                if (span < Math.Max(3, peak * 0.08) || span > peak * LitScore
+                if (span < Math.Max(3, peak * 0.08) || span > peak * 0.6
                     || start[seed] == 0 || start[seed] + peak >= h) continue;
                 column = (l + r) / 2;
                 // For example, a peak of 40 adds a padding of 3 rows above and below.

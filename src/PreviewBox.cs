@@ -101,7 +101,7 @@ namespace TimingClicker
             var box = new Rectangle(Width - reserve - 4, 6, reserve - 4, Height - 12);
             // A score of 0.6 or more shows as lit, and a negative score means there is no
             // snapshot.
-            bool bidOn = button >= 0.6;
+            bool bidOn = button >= Vision.LitScore;
             using (var b = new SolidBrush(button < 0 ? Priralor.Brand.Page : bidOn ? Priralor.Brand.Pink : Priralor.Brand.Page))
                 g.FillRectangle(b, box);
             using (var pen = new Pen(Priralor.Brand.Ink)) g.DrawRectangle(pen, box);

@@ -60,13 +60,13 @@ namespace TimingClicker
                     // CursorMin < 0 means no marker is expected. ZoneTo == 0 skips the block
                     // check; otherwise some block must cover ZoneFrom-ZoneTo.
                     bool ok1 = (s.CursorMin < 0 ? info.CursorX < 0 : info.CursorX >= s.CursorMin && info.CursorX <= s.CursorMax) &&
-                               (score >= 0.6) == s.Lit && inside == s.Inside &&
+                               (score >= Vision.LitScore) == s.Lit && inside == s.Inside &&
                                (s.ZoneTo == 0 || info.Zones.Any(z => z[0] <= s.ZoneFrom && z[1] >= s.ZoneTo));
                     ok &= ok1;
                     log.AppendLine(string.Format(CultureInfo.InvariantCulture,
                         "{0} {1}: rows {10}+{11}, marker {2:0.0} (expected {3}-{4}), bar height {5:0}, blocks [{6}], inside {7}, button score {8:0.00} lit {9}",
                         ok1 ? "PASS" : "FAIL", s.File, info.CursorX, s.CursorMin, s.CursorMax, info.BarHeight,
-                        string.Join(" ", info.Zones.Select(z => z[0] + "-" + z[1])), inside, score, score >= 0.6, reader.Top, reader.Rows));
+                        string.Join(" ", info.Zones.Select(z => z[0] + "-" + z[1])), inside, score, score >= Vision.LitScore, reader.Top, reader.Rows));
                 }
             }
 
@@ -134,17 +134,17 @@ namespace TimingClicker
             ok &= WindowFollow(log);
 
             foreach (double speed in new[] { 0.8, 1.5, 2.5, 4.0 })
-                foreach (int trigger in new[] { 0, 1 })
+                foreach (int trigger in new[] { Settings.TriggerButton, Settings.TriggerBar })
                 {
                     // A fresh buffer per run collects up to four false-press details, which are
                     // logged after that run's result line.
                     Debug = new System.Text.StringBuilder();
                     Simulate(speed, trigger, 25, 200, out int pressed, out int pressedRight, out int falseRate, out int had, out int firstPass);
-                    string mode = trigger == 0 ? "BID light" : "bar tracking";
+                    string mode = trigger == Settings.TriggerButton ? "BID light" : "bar tracking";
                     // BID light mode passes on zero false presses alone. Bar tracking also needs
                     // 90% of presses to hit, waived only above 2.5 (so 4.0, not 2.5). It also
                     // needs the first pass taken in 85% of rounds that offered one.
-                    bool ok1 = falseRate == 0 && (trigger == 0 || (speed > 2.5 || pressed >= pressedRight * 0.90) && firstPass >= had * 0.85);
+                    bool ok1 = falseRate == 0 && (trigger == Settings.TriggerButton || (speed > 2.5 || pressed >= pressedRight * 0.90) && firstPass >= had * 0.85);
                     ok &= ok1;
                     log.AppendLine(string.Format(CultureInfo.InvariantCulture,
                         "{0} simulation {1:0.0} widths/s {2}: {3} hits of {4} presses in 200 rounds, first pass taken in {6} of {7}, {5} presses in 60 rounds without targets",
@@ -154,13 +154,13 @@ namespace TimingClicker
             // With Debug null, the informational runs below write no details.
             Debug = null;
             // These informational runs do not touch ok.
-            Simulate(1.5, 1, 25, 200, out int p2, out int pr2, out int fr2, 0);
+            Simulate(1.5, Settings.TriggerBar, 25, 200, out int p2, out int pr2, out int fr2, 0);
             log.AppendLine(string.Format(CultureInfo.InvariantCulture,
                 "INFO without the steady filter at 1.5 widths/s: {0} hits of {1} presses, {2} presses in 60 rounds without targets", p2, pr2, fr2));
             foreach (double speed in new[] { 2.5, 4.0 })
             {
                 // With quick start off, every block waits the full 250 ms steady time.
-                Simulate(speed, 1, 25, 200, out int pressed, out int pressedRight, out int falseRate, out int had, out int firstPass, 250, false);
+                Simulate(speed, Settings.TriggerBar, 25, 200, out int pressed, out int pressedRight, out int falseRate, out int had, out int firstPass, 250, false);
                 log.AppendLine(string.Format(CultureInfo.InvariantCulture,
                     "INFO like 0.1.5 (every block waits 250 ms) at {0:0.0} widths/s: first pass taken in {1} of {2}, {3} hits of {4} presses",
                     speed, firstPass, had, pressed, pressedRight));
@@ -298,7 +298,7 @@ namespace TimingClicker
         /// Sets hit when the decision the brain produced would, in the game, land the marker on the block.</summary>
         private static string BrainCase(Func<double, double> marker, int[] block, out bool hit)
         {
-            var brain = new Brain(new Settings { Trigger = 1, LeadMs = 25, CooldownMs = 350, Margin = 20, WarmupMs = 0 });
+            var brain = new Brain(new Settings { Trigger = Settings.TriggerBar, LeadMs = 25, CooldownMs = 350, Margin = 20, WarmupMs = 0 });
             const double Frame = 1000.0 / 60;
             for (double now = 0; now < 3000; now += 2)
             {
@@ -330,7 +330,7 @@ namespace TimingClicker
         /// <summary>Simulates late frames: some frames arrive a whole frame late. Returns hit, early, late or none.</summary>
         private static string JitterCase(Func<double, double> marker, int[] block, int seed, int warmup = 0)
         {
-            var brain = new Brain(new Settings { Trigger = 1, LeadMs = 30, CooldownMs = 350, Margin = 20, WarmupMs = warmup });
+            var brain = new Brain(new Settings { Trigger = Settings.TriggerBar, LeadMs = 30, CooldownMs = 350, Margin = 20, WarmupMs = warmup });
             const double Frame = 1000.0 / 60;
             // Depending on the seed, roughly one frame in five arrives a whole frame late. The sum
             // stays far below int overflow for seeds up to 200.
@@ -427,9 +427,9 @@ namespace TimingClicker
                             info = reader.Read(MainForm.Crop(frame, s.Bar), frame.Width, frame.Height, s.MinCover / 100.0, roundTime + step * Frame + Frame);
                             buttonScore = Vision.ButtonScore(MainForm.Crop(frame, s.Button), s.Button.Width, s.Button.Height);
                         }
-                        // Mode 0 gives the brain no bar reading, only whether the button looks
-                        // lit.
-                        double at = brain.Decide(now, trigger == 0 ? null : info, true, buttonScore >= 0.6);
+                        // The BID light trigger gives the brain no bar reading, only whether the
+                        // button looks lit.
+                        double at = brain.Decide(now, trigger == Settings.TriggerButton ? null : info, true, buttonScore >= Vision.LitScore);
                         if (at < 0) continue;
                         double when = Math.Ceiling((at + 0.5) / Frame) * Frame;
                         // Only the first four false presses are written, to keep the log short.
