@@ -170,27 +170,27 @@ namespace TimingClicker {
             int fr = (int)(sr / Math.Max(1, sn)), fg = (int)(sg / Math.Max(1, sn)),
                 fb = (int)(sb / Math.Max(1, sn));
 
-            var reachU = new int[w];   // longest white run
-            var reachL = new int[w];   // longest run of neither white nor the common shade
+            var whiteRun = new int[w];   // longest white run
+            var fillRun = new int[w];   // longest run of neither white nor the common shade
             for (int x = 0; x < w; x++) {
                 int top = 0, topBest = 0, low = 0, lowBest = 0;
                 for (int y = 0; y < h; y++) {
                     int p = px[y * w + x];
-                    int r = p >> 16 & 255, gg = p >> 8 & 255, b = p & 255;
-                    if (Math.Min(r, Math.Min(gg, b)) >= White) {
+                    int r = p >> 16 & 255, g = p >> 8 & 255, b = p & 255;
+                    if (Math.Min(r, Math.Min(g, b)) >= White) {
                         if (++top > topBest) topBest = top;
                         low = 0;
                     } else {
                         top = 0;
                         bool foreign = Math.Max(Math.Abs(r - fr),
-                                                Math.Max(Math.Abs(gg - fg), Math.Abs(b - fb)))
+                                                Math.Max(Math.Abs(g - fg), Math.Abs(b - fb)))
                                        > ColorDistance;
                         if (foreign) { if (++low > lowBest) lowBest = low; }
                         else low = 0;
                     }
                 }
-                reachU[x] = topBest;
-                reachL[x] = lowBest;
+                whiteRun[x] = topBest;
+                fillRun[x] = lowBest;
             }
 
             // The marker is the run of tall white columns (gaps of up to two
@@ -200,11 +200,11 @@ namespace TimingClicker {
             int bestAt = -1, bestEnd = -1;
             long sum = 0;
             for (int x = 0; x < w; x++) {
-                if (reachU[x] < span) continue;
+                if (whiteRun[x] < span) continue;
                 int at = x, end = x, gap = 0;
                 long whiteSum = 0;
                 for (; x < w; x++) {
-                    if (reachU[x] >= span) { end = x; gap = 0; whiteSum += reachU[x]; }
+                    if (whiteRun[x] >= span) { end = x; gap = 0; whiteSum += whiteRun[x]; }
                     else if (++gap > 2) break;
                 }
                 // With a strict comparison, the first of two equal runs is kept.
@@ -220,10 +220,10 @@ namespace TimingClicker {
                 info.CursorStart = bestAt;
                 info.CursorEnd = bestEnd;
                 info.CursorX = (bestAt + bestEnd) / 2.0;
-                for (int x = bestAt; x <= bestEnd; x++) markerHeight = Math.Max(markerHeight, reachU[x]);
+                for (int x = bestAt; x <= bestEnd; x++) markerHeight = Math.Max(markerHeight, whiteRun[x]);
             }
             for (int x = 0; x < w; x++)
-                if (x < bestAt || x > bestEnd) fillHeight = Math.Max(fillHeight, reachL[x]);
+                if (x < bestAt || x > bestEnd) fillHeight = Math.Max(fillHeight, fillRun[x]);
             double height = Math.Max((double)Math.Max(markerHeight, fillHeight), knownHeight);
             // With almost no measured height, the band's row count is used instead, so Cover is
             // not inflated by a tiny divisor.
@@ -232,22 +232,22 @@ namespace TimingClicker {
 
             // Cover is the fraction of the bar height filled. For example, a run of 15 in a
             // 30-pixel bar gives 0.5, capped at 1.
-            for (int x = 0; x < w; x++) info.Cover[x] = (float)Math.Min(1.0, reachL[x] / height);
+            for (int x = 0; x < w; x++) info.Cover[x] = (float)Math.Min(1.0, fillRun[x] / height);
 
             // The marker and a margin around it take their neighbours' cover.
             if (bestAt >= 0) {
                 // For example, a height of 30 gives a margin of 2 columns on each side of the
                 // marker.
-                int floor = Math.Max(2, (int)Math.Round(height * 0.06));
-                int left = bestAt - floor, right = bestEnd + floor;
+                int margin = Math.Max(2, (int)Math.Round(height * 0.06));
+                int left = bestAt - margin, right = bestEnd + margin;
                 int mid = (left + right) / 2;
                 // The left half copies the column just outside the margin on the left, and the
                 // right half copies the one on the right. A margin that reaches the edge counts as
                 // empty.
-                float inner = (left - 1 >= 0 ? info.Cover[left - 1] : 0f),
-                      outer = (right + 1 < w ? info.Cover[right + 1] : 0f);
+                float leftCover = (left - 1 >= 0 ? info.Cover[left - 1] : 0f),
+                      rightCover = (right + 1 < w ? info.Cover[right + 1] : 0f);
                 for (int x = Math.Max(0, left); x <= Math.Min(w - 1, right); x++)
-                    info.Cover[x] = x <= mid ? inner : outer;
+                    info.Cover[x] = x <= mid ? leftCover : rightCover;
             }
 
             // Zones: covered runs, gaps of up to two bridged, wide enough
@@ -326,16 +326,16 @@ namespace TimingClicker {
             var columns = new int[w];
             int best = 0;
             for (int y = 0; y < h; y++) {
-                int red = 0;
+                int light = 0;
                 for (int x = 0; x < w; x++) {
                     int p = px[y * w + x];
                     int r = p >> 16 & 255, g = p >> 8 & 255, b = p & 255;
-                    int hi = Math.Min(r, Math.Min(g, b)), lo = Math.Max(r, Math.Max(g, b));
+                    int lowest = Math.Min(r, Math.Min(g, b)), highest = Math.Max(r, Math.Max(g, b));
                     // A pixel counts when its lowest channel is at least 140 and its channels
                     // differ by at most 80. In other words, it is light and nearly grey.
-                    if (hi >= 140 && lo - hi <= 80) { red++; columns[x]++; }
+                    if (lowest >= 140 && highest - lowest <= 80) { light++; columns[x]++; }
                 }
-                best = Math.Max(best, red);
+                best = Math.Max(best, light);
             }
             // The score is the larger of the fullest row's share of the width and the fullest
             // column's share of the height.

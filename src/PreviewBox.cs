@@ -10,7 +10,7 @@ namespace TimingClicker
         private Bitmap image;
         private BarInfo bar;
         private double leadX = -1;
-        private double button = -1;
+        private double buttonScore = -1;
 
         public PreviewBox()
         {
@@ -56,7 +56,7 @@ namespace TimingClicker
             }
             // The button score updates even when a snapshot carries no pixels, which keeps the
             // last image and bar on screen.
-            button = shot == null ? -1 : shot.ButtonScore;
+            buttonScore = shot == null ? -1 : shot.ButtonScore;
             Invalidate();
         }
 
@@ -101,11 +101,11 @@ namespace TimingClicker
             var box = new Rectangle(Width - reserve - 4, 6, reserve - 4, Height - 12);
             // A score of 0.6 or more shows as lit, and a negative score means there is no
             // snapshot.
-            bool bidOn = button >= Vision.LitScore;
-            using (var b = new SolidBrush(button < 0 ? Priralor.Brand.Page : bidOn ? Priralor.Brand.Pink : Priralor.Brand.Page))
+            bool bidOn = buttonScore >= Vision.LitScore;
+            using (var b = new SolidBrush(buttonScore < 0 ? Priralor.Brand.Page : bidOn ? Priralor.Brand.Pink : Priralor.Brand.Page))
                 g.FillRectangle(b, box);
             using (var pen = new Pen(Priralor.Brand.Ink)) g.DrawRectangle(pen, box);
-            TextRenderer.DrawText(g, button < 0 ? "BID\n-" : bidOn ? "BID\nlit" : "BID\noff", Font, box, Priralor.Brand.Ink,
+            TextRenderer.DrawText(g, buttonScore < 0 ? "BID\n-" : bidOn ? "BID\nlit" : "BID\noff", Font, box, Priralor.Brand.Ink,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
 

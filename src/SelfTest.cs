@@ -59,13 +59,13 @@ namespace TimingClicker
                     bool inside = info.CursorX >= 0 && info.ZoneAt(info.CursorX) >= 0;
                     // CursorMin < 0 means no marker is expected. ZoneTo == 0 skips the block
                     // check; otherwise some block must cover ZoneFrom-ZoneTo.
-                    bool ok1 = (s.CursorMin < 0 ? info.CursorX < 0 : info.CursorX >= s.CursorMin && info.CursorX <= s.CursorMax) &&
+                    bool passed = (s.CursorMin < 0 ? info.CursorX < 0 : info.CursorX >= s.CursorMin && info.CursorX <= s.CursorMax) &&
                                (score >= Vision.LitScore) == s.Lit && inside == s.Inside &&
                                (s.ZoneTo == 0 || info.Zones.Any(z => z[0] <= s.ZoneFrom && z[1] >= s.ZoneTo));
-                    ok &= ok1;
+                    ok &= passed;
                     log.AppendLine(string.Format(CultureInfo.InvariantCulture,
                         "{0} {1}: rows {10}+{11}, marker {2:0.0} (expected {3}-{4}), bar height {5:0}, blocks [{6}], inside {7}, button score {8:0.00} lit {9}",
-                        ok1 ? "PASS" : "FAIL", s.File, info.CursorX, s.CursorMin, s.CursorMax, info.BarHeight,
+                        passed ? "PASS" : "FAIL", s.File, info.CursorX, s.CursorMin, s.CursorMax, info.BarHeight,
                         string.Join(" ", info.Zones.Select(z => z[0] + "-" + z[1])), inside, score, score >= Vision.LitScore, reader.Top, reader.Rows));
                 }
             }
@@ -139,31 +139,31 @@ namespace TimingClicker
                     // A fresh buffer per run collects up to four false-press details, which are
                     // logged after that run's result line.
                     Debug = new System.Text.StringBuilder();
-                    Simulate(speed, trigger, 25, 200, out int pressed, out int pressedRight, out int falseRate, out int had, out int firstPass);
+                    Simulate(speed, trigger, 25, 200, out int hits, out int presses, out int falsePresses, out int chances, out int firstPass);
                     string mode = trigger == Settings.TriggerButton ? "BID light" : "bar tracking";
                     // BID light mode passes on zero false presses alone. Bar tracking also needs
                     // 90% of presses to hit, waived only above 2.5 (so 4.0, not 2.5). It also
                     // needs the first pass taken in 85% of rounds that offered one.
-                    bool ok1 = falseRate == 0 && (trigger == Settings.TriggerButton || (speed > 2.5 || pressed >= pressedRight * 0.90) && firstPass >= had * 0.85);
-                    ok &= ok1;
+                    bool passed = falsePresses == 0 && (trigger == Settings.TriggerButton || (speed > 2.5 || hits >= presses * 0.90) && firstPass >= chances * 0.85);
+                    ok &= passed;
                     log.AppendLine(string.Format(CultureInfo.InvariantCulture,
                         "{0} simulation {1:0.0} widths/s {2}: {3} hits of {4} presses in 200 rounds, first pass taken in {6} of {7}, {5} presses in 60 rounds without targets",
-                        ok1 ? "PASS" : "FAIL", speed, mode, pressed, pressedRight, falseRate, firstPass, had));
+                        passed ? "PASS" : "FAIL", speed, mode, hits, presses, falsePresses, firstPass, chances));
                     log.Append(Debug);
                 }
             // With Debug null, the informational runs below write no details.
             Debug = null;
             // These informational runs do not touch ok.
-            Simulate(1.5, Settings.TriggerBar, 25, 200, out int p2, out int pr2, out int fr2, 0);
+            Simulate(1.5, Settings.TriggerBar, 25, 200, out int unfilteredHits, out int unfilteredPresses, out int unfilteredFalsePresses, 0);
             log.AppendLine(string.Format(CultureInfo.InvariantCulture,
-                "INFO without the steady filter at 1.5 widths/s: {0} hits of {1} presses, {2} presses in 60 rounds without targets", p2, pr2, fr2));
+                "INFO without the steady filter at 1.5 widths/s: {0} hits of {1} presses, {2} presses in 60 rounds without targets", unfilteredHits, unfilteredPresses, unfilteredFalsePresses));
             foreach (double speed in new[] { 2.5, 4.0 })
             {
                 // With quick start off, every block waits the full 250 ms steady time.
-                Simulate(speed, Settings.TriggerBar, 25, 200, out int pressed, out int pressedRight, out int falseRate, out int had, out int firstPass, 250, false);
+                Simulate(speed, Settings.TriggerBar, 25, 200, out int hits, out int presses, out int falsePresses, out int chances, out int firstPass, 250, false);
                 log.AppendLine(string.Format(CultureInfo.InvariantCulture,
                     "INFO like 0.1.5 (every block waits 250 ms) at {0:0.0} widths/s: first pass taken in {1} of {2}, {3} hits of {4} presses",
-                    speed, firstPass, had, pressed, pressedRight));
+                    speed, firstPass, chances, hits, presses));
             }
             return ok;
         }
