@@ -119,10 +119,10 @@ namespace TimingClicker
                     if (got)
                     {
                         if (bar) { Copy(grab.Pixels, area, s.Bar, barPixels); info = reader.Read(barPixels, s.Bar.Width, s.Bar.Height, s.MinCover / 100.0, now); }
-                        if (got && button) { Copy(grab.Pixels, area, s.Button, buttonPixels); buttonScore = Vision.ButtonScore(buttonPixels, s.Button.Width, s.Button.Height); }
+                        if (button) { Copy(grab.Pixels, area, s.Button, buttonPixels); buttonScore = Vision.ButtonScore(buttonPixels, s.Button.Width, s.Button.Height); }
                         // When both are watched, count how often the bar - marker wholly inside a block or
                         // wholly outside - agrees with the lit button.
-                        if (got && button && info != null && info.CursorX >= 0)
+                        if (button && info != null && info.CursorX >= 0)
                         {
                             int inside = info.ZoneAt(info.CursorX);
                             double keep = info.CursorEnd - info.CursorStart + 4;

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace TimingClicker {
     static class Native {
@@ -73,9 +68,7 @@ namespace TimingClicker {
             memory = Native.CreateCompatibleDC(screen);
             var info = new Native.BitmapInfo { size = 40, width = width,
                 height = -height, planes = 1, bits = 32 };
-            IntPtr scanlines;
-            bitmap = Native.CreateDIBSection(screen, ref info, 0, out scanlines, IntPtr.Zero, 0);
-            bits = scanlines;
+            bitmap = Native.CreateDIBSection(screen, ref info, 0, out bits, IntPtr.Zero, 0);
             if (bitmap == IntPtr.Zero) throw new Exception("Windows refused the capture buffer.");
             previous = Native.SelectObject(memory, bitmap);
         }
@@ -224,7 +217,7 @@ namespace TimingClicker {
             }
             for (int x = 0; x < w; x++)
                 if (x < bestAt || x > bestEnd) fillHeight = Math.Max(fillHeight, fillRun[x]);
-            double height = Math.Max((double)Math.Max(markerHeight, fillHeight), knownHeight);
+            double height = Math.Max(Math.Max(markerHeight, fillHeight), knownHeight);
             // With almost no measured height, the band's row count is used instead, so Cover is
             // not inflated by a tiny divisor.
             if (height < 4) height = h;

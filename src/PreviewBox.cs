@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace TimingClicker
@@ -29,9 +31,9 @@ namespace TimingClicker
                 if (image == null || image.Width != shot.Width || image.Height != shot.Height)
                 {
                     if (image != null) image.Dispose();
-                    image = new Bitmap(shot.Width, shot.Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                    image = new Bitmap(shot.Width, shot.Height, PixelFormat.Format32bppRgb);
                 }
-                var data = image.LockBits(new Rectangle(0, 0, shot.Width, shot.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                var data = image.LockBits(new Rectangle(0, 0, shot.Width, shot.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
                 try
                 {
                     for (int y = 0; y < shot.Height; y++)
@@ -39,7 +41,7 @@ namespace TimingClicker
                         // Rows are copied one at a time because the bitmap stride can be wider
                         // than Width * 4 bytes. Each row takes Width ints from the source,
                         // starting at y * Width.
-                        System.Runtime.InteropServices.Marshal.Copy(shot.Pixels, y * shot.Width, data.Scan0 + y * data.Stride, shot.Width);
+                        Marshal.Copy(shot.Pixels, y * shot.Width, data.Scan0 + y * data.Stride, shot.Width);
                     }
                 }
                 finally

@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -24,31 +20,31 @@ namespace TimingClicker
         /// <summary>
         /// When not null, Simulate appends details of false presses here.
         /// </summary>
-        public static System.Text.StringBuilder Debug;
+        public static StringBuilder Debug;
         /// <summary>
         /// Returns true only when every checked case passes; INFO lines never count. The folder
         /// must hold 1.png-6.png and a round subfolder.
         /// </summary>
-        public static bool Run(string folder, System.Text.StringBuilder log)
+        public static bool Run(string folder, StringBuilder log)
         {
             bool ok = true;
             var shots = new Shot[] {
-                new Shot { File = "1.png", Bar = new System.Drawing.Rectangle(6, 6, 932, 88), Button = new System.Drawing.Rectangle(64, 98, 816, 150),
+                new Shot { File = "1.png", Bar = new Rectangle(6, 6, 932, 88), Button = new Rectangle(64, 98, 816, 150),
                            CursorMin = 508, CursorMax = 530, Lit = false, Inside = false },
-                new Shot { File = "2.png", Bar = new System.Drawing.Rectangle(6, 6, 932, 86), Button = new System.Drawing.Rectangle(64, 97, 816, 150),
+                new Shot { File = "2.png", Bar = new Rectangle(6, 6, 932, 86), Button = new Rectangle(64, 97, 816, 150),
                            CursorMin = 163, CursorMax = 185, Lit = true, Inside = true },
-                new Shot { File = "3.png", Bar = new System.Drawing.Rectangle(6, 6, 936, 88), Button = new System.Drawing.Rectangle(67, 100, 814, 148),
+                new Shot { File = "3.png", Bar = new Rectangle(6, 6, 936, 88), Button = new Rectangle(67, 100, 814, 148),
                            CursorMin = 357, CursorMax = 379, Lit = false, Inside = false },
-                new Shot { File = "4.png", Bar = new System.Drawing.Rectangle(6, 6, 934, 88), Button = new System.Drawing.Rectangle(65, 99, 816, 150),
+                new Shot { File = "4.png", Bar = new Rectangle(6, 6, 934, 88), Button = new Rectangle(65, 99, 816, 150),
                            CursorMin = 223, CursorMax = 245, Lit = true, Inside = true },
-                new Shot { File = "5.png", Bar = new System.Drawing.Rectangle(0, 0, 1144, 389) },
-                new Shot { File = "6.png", Bar = new System.Drawing.Rectangle(0, 0, 1144, 389), CursorMin = 921, CursorMax = 941, ZoneFrom = 400, ZoneTo = 460 }};
+                new Shot { File = "5.png", Bar = new Rectangle(0, 0, 1144, 389) },
+                new Shot { File = "6.png", Bar = new Rectangle(0, 0, 1144, 389), CursorMin = 921, CursorMax = 941, ZoneFrom = 400, ZoneTo = 460 }};
             foreach (Shot s in shots)
             {
                 // Cloning to Format32bppRgb gives Crop one pixel format whatever format the PNG
                 // was saved in.
-                using (var raw = new System.Drawing.Bitmap(System.IO.Path.Combine(folder, s.File)))
-                using (var src = raw.Clone(new System.Drawing.Rectangle(0, 0, raw.Width, raw.Height), System.Drawing.Imaging.PixelFormat.Format32bppRgb))
+                using (var raw = new Bitmap(Path.Combine(folder, s.File)))
+                using (var src = raw.Clone(new Rectangle(0, 0, raw.Width, raw.Height), PixelFormat.Format32bppRgb))
                 {
                     int[] cover = MainForm.Crop(src, s.Bar);
                     // A steady time of 0 lets a single screenshot give a full reading.
@@ -93,8 +89,8 @@ namespace TimingClicker
             // The marker shows at 200 ms and then runs at 1.8 px/ms from 140. It reaches 338 after
             // (338 - 140) / 1.8 = 110 ms, inside the 150 ms warm-up, so no press is expected
             // there. It reaches 860 after 400 ms, where a hit is expected.
-            Func<double, double> model = ms => ms < 200 ? -1 : 140 + 1.8 * (ms - 200), model2 = model;
-            string a = JitterCase(model, new[] { 338, 383 }, 3, 150), b = JitterCase(model2, new[] { 860, 905 }, 3, 150);
+            Func<double, double> model = ms => ms < 200 ? -1 : 140 + 1.8 * (ms - 200);
+            string a = JitterCase(model, new[] { 338, 383 }, 3, 150), b = JitterCase(model, new[] { 860, 905 }, 3, 150);
             bool noAnticipation = a == "none" && b == "hit";
             ok &= noAnticipation;
             log.AppendLine((noAnticipation ? "PASS" : "FAIL") + " warm-up 150 ms: block after 110 ms " + a + ", block after 400 ms " + b);
@@ -109,10 +105,9 @@ namespace TimingClicker
                     // every run is repeatable.
                     double appear = 200 + trial % 17;
                     double start = 120 + trial * 37 % 60;
-                    double v = speed;
-                    Func<double, double> lateStart = ms => ms < appear ? -1 : start + v * (ms - appear);
+                    Func<double, double> lateStart = ms => ms < appear ? -1 : start + speed * (ms - appear);
                     double timeOnLine = 160 + trial * 53 % 340;
-                    int[] lateBlock = new[] { (int)(start + v * timeOnLine), (int)(start + v * timeOnLine) + 45 };
+                    int[] lateBlock = new[] { (int)(start + speed * timeOnLine), (int)(start + speed * timeOnLine) + 45 };
                     string r = JitterCase(lateStart, lateBlock, trial, new Settings().WarmupMs);
                     if (r == "hit") hit++;
                     else if (r == "early") early++;
@@ -130,7 +125,7 @@ namespace TimingClicker
                     enough ? "PASS" : "FAIL", speed, hit, early, late, none));
             }
 
-            ok &= RealRound(System.IO.Path.Combine(folder, "round"), log);
+            ok &= RealRound(Path.Combine(folder, "round"), log);
             ok &= WindowFollow(log);
 
             foreach (double speed in new[] { 0.8, 1.5, 2.5, 4.0 })
@@ -138,7 +133,7 @@ namespace TimingClicker
                 {
                     // A fresh buffer per run collects up to four false-press details, which are
                     // logged after that run's result line.
-                    Debug = new System.Text.StringBuilder();
+                    Debug = new StringBuilder();
                     Simulate(speed, trigger, 25, 200, out int hits, out int presses, out int falsePresses, out int chances, out int firstPass);
                     string mode = trigger == Settings.TriggerButton ? "BID light" : "bar tracking";
                     // BID light mode passes on zero false presses alone. Bar tracking also needs
@@ -168,25 +163,25 @@ namespace TimingClicker
             return ok;
         }
 
-        private static bool RealRound(string folder, System.Text.StringBuilder log)
+        private static bool RealRound(string folder, StringBuilder log)
         {
             Settings s = new Settings();
             // Frame file names are millisecond timestamps. A name that is not a number makes the
             // parse throw.
-            var frames = System.IO.Directory.GetFiles(folder, "*.png")
-                .Select(f => new { File = f, Ms = double.Parse(System.IO.Path.GetFileNameWithoutExtension(f), System.Globalization.CultureInfo.InvariantCulture) })
+            var frames = Directory.GetFiles(folder, "*.png")
+                .Select(f => new { File = f, Ms = double.Parse(Path.GetFileNameWithoutExtension(f), CultureInfo.InvariantCulture) })
                 .OrderBy(f => f.Ms).ToList();
             BarReader reader = null;
             Brain brain = new Brain(s);
-            double marker = -1, blockSeen = -1, press = -1, pressedMarker = -1;
+            double marker = -1, blockSeen = -1, press = -1;
             var path = new List<double[]>();
             foreach (var f in frames)
-                using (var bmp = new System.Drawing.Bitmap(f.File))
+                using (var bmp = new Bitmap(f.File))
                 {
                     // The reader is sized from the first frame, so all frames are taken to share
                     // its height.
                     if (reader == null) reader = new BarReader(bmp.Height, 6, s.SteadyMs);
-                    BarInfo info = reader.Read(MainForm.Crop(bmp, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height)), bmp.Width, bmp.Height, s.MinCover / 100.0, f.Ms);
+                    BarInfo info = reader.Read(MainForm.Crop(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height)), bmp.Width, bmp.Height, s.MinCover / 100.0, f.Ms);
                     if (info.CursorX >= 0)
                     {
                         path.Add(new[] { f.Ms, info.CursorX });
@@ -224,16 +219,16 @@ namespace TimingClicker
             return ok;
         }
 
-        private static bool WindowFollow(System.Text.StringBuilder log)
+        private static bool WindowFollow(StringBuilder log)
         {
             // Running a copy under this name makes the process name equal Settings.Game, so
             // Resolve can find its window.
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "PriralorTimingWindowTest.exe");
-            System.IO.File.Copy(Application.ExecutablePath, path, true);
-            System.Diagnostics.Process target = null;
+            string path = Path.Combine(Path.GetTempPath(), "PriralorTimingWindowTest.exe");
+            File.Copy(Application.ExecutablePath, path, true);
+            Process target = null;
             try
             {
-                target = System.Diagnostics.Process.Start(new ProcessStartInfo(path, "--test-window") { UseShellExecute = false });
+                target = Process.Start(new ProcessStartInfo(path, "--test-window") { UseShellExecute = false });
                 IntPtr handle = IntPtr.Zero;
                 // Waits up to 100 x 100 ms for the test window to get a handle.
                 for (int tries = 0; tries < 100 && handle == IntPtr.Zero; tries++)
@@ -247,21 +242,21 @@ namespace TimingClicker
                     log.AppendLine("FAIL window follow: test window did not open");
                     return false;
                 }
-                System.Drawing.Rectangle start = GameWindow.Client(handle);
+                Rectangle start = GameWindow.Client(handle);
                 var settings = new Settings { Game = "PriralorTimingWindowTest", Client = start,
-                    Bar = new System.Drawing.Rectangle(start.X + 20, start.Y + 30, 200, 40),
-                    Button = new System.Drawing.Rectangle(start.X + 20, start.Y + 100, 120, 40) };
+                    Bar = new Rectangle(start.X + 20, start.Y + 30, 200, 40),
+                    Button = new Rectangle(start.X + 20, start.Y + 100, 120, 40) };
                 Settings same = settings.Resolve(out string unchanged);
                 bool ok = same.Bar == settings.Bar && unchanged == null;
                 // This moves the window without resizing it. Bar and button must then shift by the
                 // client offset, and the note must say "moved".
                 Native.SetWindowPos(handle, IntPtr.Zero, start.X + 700, start.Y + 250, 0, 0, 0x0015);
                 Thread.Sleep(300);
-                System.Drawing.Rectangle moved = GameWindow.Client(handle);
+                Rectangle moved = GameWindow.Client(handle);
                 Settings followed = settings.Resolve(out string note);
                 int dx = moved.X - start.X, dy = moved.Y - start.Y;
-                ok &= dx != 0 && followed.Bar == new System.Drawing.Rectangle(settings.Bar.X + dx, settings.Bar.Y + dy, 200, 40) &&
-                      followed.Button == new System.Drawing.Rectangle(settings.Button.X + dx, settings.Button.Y + dy, 120, 40) && note != null && note.Contains("moved");
+                ok &= dx != 0 && followed.Bar == new Rectangle(settings.Bar.X + dx, settings.Bar.Y + dy, 200, 40) &&
+                      followed.Button == new Rectangle(settings.Button.X + dx, settings.Button.Y + dy, 120, 40) && note != null && note.Contains("moved");
                 // This resizes without moving. Regions must stay put, and the note must mention
                 // the size.
                 Native.SetWindowPos(handle, IntPtr.Zero, 0, 0, start.Width + 120, start.Height + 60, 0x0016);
@@ -369,17 +364,17 @@ namespace TimingClicker
             out int hits, out int presses, out int falsePresses, out int chances, out int firstPass, int steadyMs = 250, bool quickStart = true)
         {
             const double Frame = 1000.0 / 60;
-            var bar = new System.Drawing.Rectangle(20, 60, 920, 76);
-            var button = new System.Drawing.Rectangle(280, 156, 400, 80);
+            var bar = new Rectangle(20, 60, 920, 76);
+            var button = new Rectangle(280, 156, 400, 80);
             var s = new Settings { Trigger = trigger, LeadMs = leadMs, CooldownMs = 350, MinCover = 75, Margin = 20,
-                                   Bar = new System.Drawing.Rectangle(0, 0, bar.Width + 40, bar.Height + 180), Button = button };
+                                   Bar = new Rectangle(0, 0, bar.Width + 40, bar.Height + 180), Button = button };
             var model = new PracticeModel(1234) { Speed = speed };
             var reader = new BarReader(bar.Height + 180, 6, steadyMs) { QuickStart = quickStart };
             hits = 0; presses = 0; falsePresses = 0; chances = 0; firstPass = 0;
-            using (var frame = new System.Drawing.Bitmap(bar.Width + 40, bar.Height + 180, System.Drawing.Imaging.PixelFormat.Format32bppRgb))
-            using (var g = System.Drawing.Graphics.FromImage(frame))
-            using (var font = new System.Drawing.Font("Segoe UI", 30, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel))
-            using (var text = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(222, 222, 222)))
+            using (var frame = new Bitmap(bar.Width + 40, bar.Height + 180, PixelFormat.Format32bppRgb))
+            using (var g = Graphics.FromImage(frame))
+            using (var font = new Font("Segoe UI", 30, FontStyle.Bold, GraphicsUnit.Pixel))
+            using (var text = new SolidBrush(Color.FromArgb(222, 222, 222)))
             {
                 // The last 60 rounds have no targets, so any press in them counts as false.
                 for (int r = 0; r < rounds + 60; r++)
@@ -401,7 +396,7 @@ namespace TimingClicker
                         if (model.Target[i])
                         {
                             var b = model.Blocks[i];
-                            double center = b.X + model.Blocks[i].Width / 2;
+                            double center = b.X + b.Width / 2;
                             // A round offers a chance when, after 250 ms and before the first pass
                             // ends, the marker comes within 0.002 bar widths of a target's centre.
                             // With the 920 px bar that is about 1.8 px.
@@ -419,7 +414,7 @@ namespace TimingClicker
                         if (step != drawn)
                         {
                             drawn = step;
-                            g.Clear(System.Drawing.Color.FromArgb(28, 28, 30));
+                            g.Clear(Color.FromArgb(28, 28, 30));
                             g.DrawString("CURRENT $3,000.00 > NEXT $3,250.00", font, text, 150, 10);
                             model.Render(g, bar, button, step * Frame, true);
                             // The frame is stamped with its arrival time, one frame after the
@@ -462,8 +457,8 @@ namespace TimingClicker
         private sealed class Shot
         {
             public string File;
-            public System.Drawing.Rectangle Bar;
-            public System.Drawing.Rectangle Button;
+            public Rectangle Bar;
+            public Rectangle Button;
             public int ZoneFrom, ZoneTo;
             public int CursorMin = -1, CursorMax = -1;
             public bool Lit, Inside;
